@@ -143,6 +143,12 @@ namespace evreto
         }
     }
 
+    public enum EnvironmentMode
+    {
+        Test,
+        Production
+    }
+
     /// <summary>
     /// 환경 분기 설정 (테스트 / 운영)
     /// </summary>

@@ -628,4 +628,26 @@ namespace evreto
         [DataMember(Name = "occurredAt")]
         public string OccurredAt { get; set; } = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
     }
+
+    /// <summary>
+    /// Answer of GET /api/v1/app/version. HasUpdate is not on the wire: UpdateManager sets it
+    /// after comparing LatestVersion with the running version.
+    /// </summary>
+    [DataContract]
+    public class AppVersionInfo
+    {
+        [DataMember(Name = "latestVersion")]
+        public string LatestVersion { get; set; } = string.Empty;
+
+        [DataMember(Name = "isRequired")]
+        public bool IsRequired { get; set; }
+
+        [DataMember(Name = "releaseNotes")]
+        public string? ReleaseNotes { get; set; }
+
+        [DataMember(Name = "downloadUrl")]
+        public string DownloadUrl { get; set; } = string.Empty;
+
+        public bool HasUpdate { get; set; }
+    }
 }

@@ -12,6 +12,14 @@ using System.IO;
 
 namespace evreto
 {
+    public enum PosTab
+    {
+        Payment,
+        Receipt,
+        Sales,
+        Settings
+    }
+
     /// <summary>
     /// Interaction logic for MainWindow.xaml
     /// </summary>
@@ -413,6 +421,7 @@ namespace evreto
             _currentTab = tab;
             _isLoginPageOpen = false;
             _isQrPageOpen = false;
+            _isPaymentSuccessPageOpen = false;
             // The page flags drive Window_KeyDown. Exactly one flag, or none for plain tabs,
             // should be true after a switch.
             _isSettingsPageOpen = (tab == PosTab.Settings);
@@ -1099,7 +1108,7 @@ namespace evreto
                 }
 
                 AuthSession.Current.SetLoggedIn(
-                    id: id,
+                    loginId: id,
                     userName: loginResp.UserName ?? id,
                     role: loginResp.Role ?? "ADMIN",
                     mid: mid,

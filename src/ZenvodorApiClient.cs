@@ -488,7 +488,7 @@ namespace evreto
         // ==========================================
         // Network and JSON Serialization Helper Methods
         // ==========================================
-        private static async Task<string> SendHttpRequestAsync(string url, string method, string jsonBody, string bearerToken)
+        internal static async Task<string> SendHttpRequestAsync(string url, string method, string jsonBody, string bearerToken)
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = method;
@@ -584,7 +584,7 @@ namespace evreto
             }
         }
 
-        private static T DeserializeJson<T>(string json)
+        internal static T DeserializeJson<T>(string json)
         {
             // The input is treated as UTF-8. A null json throws, and malformed JSON raises a
             // serialization exception that callers either catch or pass on.
