@@ -521,6 +521,7 @@ namespace evreto
 
                 // Clears opacity and offset so a page interrupted mid-animation is shown at rest.
                 AmountInputPage.Visibility = tab == PosTab.Payment ? Visibility.Visible : Visibility.Collapsed;
+                AmountInputPage.BeginAnimation(OpacityProperty, null);
                 AmountInputPage.Opacity = tab == PosTab.Payment ? 1.0 : 0.0;
                 AmountPageTranslate.X = 0;
 
@@ -854,7 +855,7 @@ namespace evreto
             if (sender is RadioButton rb && rb.Tag is string tag)
             {
                 _receiptFilter = tag;
-                UpdateReceiptListView();
+                if (ReceiptItemsControl != null) UpdateReceiptListView();
             }
         }
 
@@ -1971,6 +1972,7 @@ namespace evreto
             }
             else
             {
+                if (!_isExpanded) Expand();
                 LogoutButton_Click(sender, e);
             }
         }
