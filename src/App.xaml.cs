@@ -60,8 +60,8 @@ namespace evreto
                     else
                     {
                         // Waits at most 3 seconds so a stalled report cannot hold the dying
-                        // process open indefinitely.
-                        ZenvodorApiClient.ReportErrorAsync(null, "POS_01", "AppDomainUnhandled", detail, null, "CRITICAL").Wait(3000);
+                        // process open indefinitely. Run on the pool, as in ReportExceptionSync.
+                        System.Threading.Tasks.Task.Run(() => ZenvodorApiClient.ReportErrorAsync(null, "POS_01", "AppDomainUnhandled", detail, null, "CRITICAL")).Wait(3000);
                     }
                 }
                 catch { }
@@ -198,6 +198,17 @@ namespace evreto
         public bool ShowTestBadge { get; set; } = false;
 
         /// <summary>
+        /// The serializer runs no initializers, so a file that leaves these out keeps the built-in
+        /// production values. Absent paths stay null and are filled per environment in Load.
+        /// </summary>
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context)
+        {
+            IsProduction = BuiltInIsProduction;
+            AppName = BuiltInAppName;
+        }
+
+        /// <summary>
         /// Production wins if either the name matches case-insensitively or IsProduction is true,
         /// so Test needs both "Environment" not "Production" and IsProduction false.
         /// </summary>
@@ -230,10 +241,8 @@ namespace evreto
                     using (var ms = new System.IO.MemoryStream(Encoding.UTF8.GetBytes(json)))
                     {
                         var ser = new DataContractJsonSerializer(typeof(AppEnvironment));
-                        // Properties missing from the JSON keep their initializer values
-                        // (serializer skips constructors only when data is present; DataContract
-                        // initializers do not run), so absent fields can come back as null or
-                        // false.
+                        // Initializers do not run here: OnDeserializing restores IsProduction and
+                        // AppName, and the other absent fields come back as null or false.
                         if (ser.ReadObject(ms) is AppEnvironment env)
                         {
                             if (string.IsNullOrWhiteSpace(env.ApiBaseUrl))

@@ -478,7 +478,8 @@ namespace evreto
             try
             {
                 // Blocks for up to 3 seconds, then returns even if the report is still in flight.
-                ReportExceptionAsync(ex, screen, severity).Wait(3000);
+                // Run on the pool so its continuations don't wait for this blocked (UI) thread.
+                Task.Run(() => ReportExceptionAsync(ex, screen, severity)).Wait(3000);
             }
             catch
             {
@@ -497,9 +498,10 @@ namespace evreto
 
             request.Headers["Cache-Control"] = "no-cache";
             request.Headers["Pragma"] = "no-cache";
-            // Timeout governs the synchronous calls; the async Get*Async calls used here do not
-            // apply it.
+            // The async Get*Async calls used here do not apply Timeout themselves, so the timer
+            // aborts the request once it runs out.
             request.Timeout = 15000; // 15 seconds
+            using var timeoutAbort = new System.Threading.Timer(_ => request.Abort(), null, request.Timeout, System.Threading.Timeout.Infinite);
 
             if (!string.IsNullOrEmpty(bearerToken))
             {
@@ -548,7 +550,8 @@ namespace evreto
                         }
                         catch (Exception parseEx) when (!(parseEx is WebException))
                         {
-                            if (parseEx.Message != errBody && !parseEx.Message.StartsWith("["))
+                            // A body that is not JSON (an HTML gateway page) falls through to the status code.
+                            if (!(parseEx is System.Runtime.Serialization.SerializationException) && parseEx.Message != errBody && !parseEx.Message.StartsWith("["))
                             {
                                 throw; 
                             }

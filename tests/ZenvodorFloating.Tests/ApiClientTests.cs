@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 using evreto;
 using Xunit;
@@ -114,6 +116,23 @@ namespace ZenvodorFloating.Tests
             ZenvodorApiClient.ReportExceptionSync(new InvalidOperationException(message), "AppDomainUnhandled", "CRITICAL");
             lock (Servers.Stub)
                 Assert.Contains(Servers.Stub.ErrorReports, r => r.Message == message && r.Severity == "CRITICAL" && r.Screen == "AppDomainUnhandled");
+
+            // From the UI thread: its context can't run the report's continuations while the handler waits.
+            string fromUi = "ui " + message;
+            var saved = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new BlockedUiContext());
+            var watch = Stopwatch.StartNew();
+            try { ZenvodorApiClient.ReportExceptionSync(new InvalidOperationException(fromUi)); }
+            finally { SynchronizationContext.SetSynchronizationContext(saved); }
+            Assert.True(watch.ElapsedMilliseconds < 2000, $"the report was given up after {watch.ElapsedMilliseconds} ms");
+            lock (Servers.Stub)
+                Assert.Contains(Servers.Stub.ErrorReports, r => r.Message == fromUi && r.Severity == "FATAL");
+        }
+
+        /// <summary>A UI thread's context while that thread is blocked: what is posted to it never runs.</summary>
+        private sealed class BlockedUiContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state) { }
         }
 
         [Fact]

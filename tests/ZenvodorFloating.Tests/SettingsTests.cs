@@ -37,6 +37,12 @@ namespace ZenvodorFloating.Tests
             Assert.Equal(EnvironmentMode.Production, named.Mode);
             Assert.Equal("http://127.0.0.1:5080", named.ApiBaseUrl);
             Assert.Equal("ZENVODOR_Test", named.AppDataFolder);
+
+            // A file that gives only some fields keeps the built-in values for the rest.
+            var partial = LoadFrom("{\"ApiBaseUrl\":\"http://127.0.0.1:5080\"}");
+            Assert.Equal(EnvironmentMode.Production, partial.Mode);
+            Assert.Equal(AppEnvironment.BuiltInAppDataFolder, partial.AppDataFolder);
+            Assert.Equal(AppEnvironment.BuiltInAppName, partial.AppName);
         }
 
         [Fact]
