@@ -1071,9 +1071,9 @@ namespace evreto
                 bool saveId = SaveIdCheckBox.IsChecked ?? false;
                 bool autoLogin = AutoLoginCheckBox.IsChecked ?? false;
 
-                // 서버가 내려준 MID, TID를 우선 사용
-                string mid = !string.IsNullOrEmpty(loginResp.MerchantNo) ? loginResp.MerchantNo : "M26F00001U";
-                string tid = "T26F00001B"; // 기본값
+                // 서버가 내려준 MID, TID만 사용 (없으면 비워 두어 결제 전 MID/TID 확인에 걸리게 함)
+                string mid = loginResp.MerchantNo ?? string.Empty;
+                string tid = string.Empty;
                 long selectedPosId = 1;
 
                 // Only the first allowed POS is used. The TID prefers TerminalId, then Id.
@@ -1827,7 +1827,8 @@ namespace evreto
             {
                 if (e.Key == Key.Enter)
                 {
-                    LoginButton_Click(this, new RoutedEventArgs());
+                    // The disabled button marks a login already in progress.
+                    if (LoginButton.IsEnabled) LoginButton_Click(this, new RoutedEventArgs());
                     e.Handled = true;
                 }
                 else if (e.Key == Key.Escape)
